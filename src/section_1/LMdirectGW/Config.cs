@@ -30,6 +30,7 @@ namespace LMdirect_SOC
 
 		public Config(string CFG_FILE = "config.ini")
 		{
+			this.CFG_FILE = CFG_FILE;
 			LoadConfig();
 		}
 
