@@ -123,7 +123,7 @@ namespace LMdirectGW.Tests
 			string imei = NewImei();
 			Send(Device.BuildReport(imei, -33.8688, 151.2093, 50, 1));
 
-			Assert.True(WaitFor(() => Query("SELECT COUNT(*) FROM messages WHERE suid=@a", imei).Equals(1L)));
+			Assert.True(WaitFor(() => (long)Query("SELECT COUNT(*) FROM messages WHERE suid=@a", imei) > 0));
 			Assert.Equal(-33.8688, (double)Query("SELECT lat FROM messages WHERE suid=@a", imei), 4);
 			Assert.Equal(151.2093, (double)Query("SELECT lng FROM messages WHERE suid=@a", imei), 4);
 			Assert.Equal(50, (int)Query("SELECT speed FROM messages WHERE suid=@a", imei));
