@@ -88,7 +88,7 @@ namespace LMdirectGW.Tests
 			Assert.Equal(10, miniReport.MessageType);
 			Assert.Equal(12.5, miniReport.Lat, 5);
 			Assert.Equal(-7.25, miniReport.Long, 5);
-			Assert.Equal(3, miniReport.Speed);
+			Assert.Equal(100, miniReport.Speed);
 		}
 	}
 }

@@ -258,7 +258,8 @@ namespace LMdirect_SOC
 				{
 					htCell_t msg_h = new htCell_t();
 					msg_h.suid = IMEI;
-					Speed = (int)(Speed * 0.036); //provided in cm/s
+					if (MessageType!=10)
+						Speed = (int)(Speed * 0.036); //provided in cm/s; the mini report (type 10) gives km/h
 					msg_h.spd = Speed.ToString();
 					msg_h.lat = Lat.ToString();
 					msg_h.lng = Long.ToString();
