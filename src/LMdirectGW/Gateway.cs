@@ -65,14 +65,14 @@ namespace LMdirect_SOC
 			int ioff=0;
 			ack_packet[ioff]=0x83;
 			ioff+=1;
-			ack_packet[ioff]= (Byte)parser.ForACKMobidIDLength;
+			ack_packet[ioff]= parser.ForACKMobidIDLength;
 			ioff+=1;
-			for (int i = 0; i < (int)parser.ForACKMobidIDLength; i++)
+			for (int i = 0; i < parser.ForACKMobidIDLength; i++)
 				ack_packet[ioff+i] = parser.ForACKMobidID[i];
 			ioff=ioff+parser.ForACKMobidIDLength;
-			ack_packet[ioff] = (Byte)parser.ForACKMobidIDTypeLength;
+			ack_packet[ioff] = parser.ForACKMobidIDTypeLength;
 			ioff+=1;
-			for (int i = 0; i < (int)parser.ForACKMobidIDTypeLength; i++)
+			for (int i = 0; i < parser.ForACKMobidIDTypeLength; i++)
 				ack_packet[ioff+i] = parser.ForACKMobidType[i];
 			ioff=ioff+parser.ForACKMobidIDTypeLength;
 			ack_packet[ioff] = 0x02; //Update Protocol type
@@ -82,7 +82,7 @@ namespace LMdirect_SOC
 			for (int i = 0; i < parser.ForACKSequnceNumber.Length; i++)
 				ack_packet[ioff+i] = parser.ForACKSequnceNumber[i];
 			ioff = ioff + parser.ForACKSequnceNumber.Length;
-			ack_packet[ioff] = (Byte)parser.ForACKMessageType;
+			ack_packet[ioff] = parser.ForACKMessageType;
 			ioff++;
 			ack_packet[ioff] = 0x00; //reserved
 			ioff++;

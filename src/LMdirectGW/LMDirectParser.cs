@@ -111,10 +111,10 @@ namespace LMdirect_SOC
 				ForACKMobidID = new byte[IDLength];
 				for (int i = position; i < position+IDLength ; i++)
 				{
-					ID = ID + (long)(data[i] / 16) * ((long)Math.Pow(10, (double)(2 * (position + IDLength - i - 1) + oddoreven)));	     
+					ID = ID + data[i] / 16 * (long)Math.Pow(10, 2 * (position + IDLength - i - 1) + oddoreven);	     
 						
-					ID = ID + (((long)data[i]) % 16) * ((long)Math.Pow(10, (double)(2 * (position + IDLength - i - 1) + oddoreven - 1)));
-					ForACKMobidID[i - (int)position] = (byte)data[i];
+					ID = ID + data[i] % 16 * (long)Math.Pow(10, 2 * (position + IDLength - i - 1) + oddoreven - 1);
+					ForACKMobidID[i - position] = data[i];
 				}
 				IMEI = ID.ToString();
 				position = position + IDLength;
@@ -127,7 +127,7 @@ namespace LMdirect_SOC
 				for (int i = position; i < position+IDTypeLength ; i++)
 				{
 					IDType=IDType + data[i]*((int)Math.Pow(256,(position+IDTypeLength-i-1)));
-					ForACKMobidType[i- (int)position]=(byte)data[i];
+					ForACKMobidType[i- position]=data[i];
 				}
 				position = position + IDTypeLength;
 				
@@ -160,15 +160,11 @@ namespace LMdirect_SOC
 					position=position+4;
 					Lat = data[position]*256*256*256+data[position+1]*256*256+data[position+2]*256+data[position+3];
 					byte[] val = { data[position], data[position+1], data[position+2], data[position+3] };
-					int val32 = ToInt(val);
-					float valf = ToDegres(val32);
-					Lat = valf;
+					Lat = ToDegres(ToInt(val));
 					position=position+4;
 					Long = data[position]*256*256*256+data[position+1]*256*256+data[position+2]*256+data[position+3];
 					byte[] val1 = { data[position], data[position+1], data[position+2], data[position+3] };
-					int val321 = ToInt(val1);
-					float valf1 = ToDegres(val321);
-					Long = valf1;
+					Long = ToDegres(ToInt(val1));
 					position=position+4;
 					
 					Alitude = data[position]*256*256*256+data[position+1]*256*256+data[position+2]*256+data[position+3];
@@ -217,15 +213,11 @@ namespace LMdirect_SOC
 				{
 					Lat = data[position]*256*256*256+data[position+1]*256*256+data[position+2]*256+data[position+3];
 					byte[] val = { data[position], data[position+1], data[position+2], data[position+3] };
-					int val32 = ToInt(val);
-					float valf = ToDegres(val32);
-					Lat = valf;
+					Lat = ToDegres(ToInt(val));
 					position=position+4;
 					Long = data[position]*256*256*256+data[position+1]*256*256+data[position+2]*256+data[position+3];
 					byte[] val1 = { data[position], data[position+1], data[position+2], data[position+3] };
-					int val321 = ToInt(val1);
-					float valf1 = ToDegres(val321);
-					Long = valf1;
+					Long = ToDegres(ToInt(val1));
 					position=position+4;
 					Heading=data[position]*256+data[position+1];
 					position=position+2;
@@ -332,7 +324,7 @@ namespace LMdirect_SOC
 		
 		private float ToDegres(int degree)
 		{
-			return (float)degree/10000000.0f;
+			return degree/10000000.0f;
 			
 		}
 	}
