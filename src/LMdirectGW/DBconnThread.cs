@@ -170,8 +170,7 @@ namespace LMdirect_SOC
 				htCell_t gps = SN_Queues.initAddressQueue.GetItem(100);
 				if (gps  != null)
 				{
-				string addr_hash;
-				addr_hash = Utils.Compute4digitALG(gps.d_lat, gps.d_lng);
+				string addr_hash = Utils.Compute4digitALG(gps.d_lat, gps.d_lng);
 				Address adr = new Address(gps);
 
 				lock(SN_Queues.ht_addressList.SyncRoot)
